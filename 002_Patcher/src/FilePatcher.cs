@@ -137,24 +137,28 @@ namespace Patcher
 
         private void OnDownloadDone(FileAction action)
         {
-            RunningDownloads--;
-            CompletedBytes += action.FileSize;
+            // downloads finish on pool threads, so the counters and the queue are guarded like in StartDownloads
+            lock (pendingFiles)
+            {
+                RunningDownloads--;
+                CompletedBytes += action.FileSize;
 
-            if (pendingFiles.Count <= MAX_SIMULTANOUS_DOWNLOADS)
-            {
-                var leftFiles = "[" + string.Join(", ", pendingFiles.Select(f => f.FileName).ToArray()) + "]";
-                logger.Debug(string.Format("Download almost finished, just completed file '{0}', remaining files: {1}", action.FileName, leftFiles));
-            }
-            if (pendingFiles.Count == 0 && RunningDownloads == 0)
-            {
-                logger.Debug("All downloads have been completed");
-                observer.OnProgress(CompletedBytes, TotalBytes);
-                observer.OnComplete(FilesPatched);
-            }
-            else
-            {
-                observer.OnProgress(CompletedBytes, TotalBytes);
-                StartDownloads();
+                if (pendingFiles.Count <= MAX_SIMULTANOUS_DOWNLOADS)
+                {
+                    var leftFiles = "[" + string.Join(", ", pendingFiles.Select(f => f.FileName).ToArray()) + "]";
+                    logger.Debug(string.Format("Download almost finished, just completed file '{0}', remaining files: {1}", action.FileName, leftFiles));
+                }
+                if (pendingFiles.Count == 0 && RunningDownloads == 0)
+                {
+                    logger.Debug("All downloads have been completed");
+                    observer.OnProgress(CompletedBytes, TotalBytes);
+                    observer.OnComplete(FilesPatched);
+                }
+                else
+                {
+                    observer.OnProgress(CompletedBytes, TotalBytes);
+                    StartDownloads();
+                }
             }
         }
     }
