@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Threading.Tasks;
 using BsgoAgent;
 using Xunit;
 
@@ -13,7 +14,7 @@ namespace Tests
     public class EventStreamTests
     {
         [Fact]
-        public void TrackPostsTheEventAsJsonToAnEventStreamHost()
+        public async Task TrackPostsTheEventAsJsonToAnEventStreamHost()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -23,9 +24,7 @@ namespace Tests
             {
                 new EventStream().Track(new Dictionary<string, object> { { "event", "test" }, { "files", 2 } });
 
-                var accept = listener.AcceptTcpClientAsync();
-                Assert.True(accept.Wait(TimeSpan.FromSeconds(30)));
-                using (var client = accept.Result)
+                using (var client = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(30)))
                 {
                     var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
                     Assert.Matches(@"^POST http://eventstream-829-weblog-0[1-8]\.telemetry\.example/json\.php HTTP/1\.1$", reader.ReadLine());
