@@ -14,9 +14,12 @@ namespace fastJSON
 
     public static class JSON
     {
+        // System.Text.Json caches what it learns of each type in its options, so the plain ones are kept
+        private static readonly JsonSerializerOptions PlainOptions = Options(new JSONParameters(), false);
+
         public static string ToJSON(object obj)
         {
-            return JsonSerializer.Serialize(obj, Options(new JSONParameters(), false));
+            return JsonSerializer.Serialize(obj, PlainOptions);
         }
 
         public static string ToNiceJSON(object obj, JSONParameters parameters)
@@ -26,7 +29,7 @@ namespace fastJSON
 
         public static T ToObject<T>(string json)
         {
-            return JsonSerializer.Deserialize<T>(json, Options(new JSONParameters(), false));
+            return JsonSerializer.Deserialize<T>(json, PlainOptions);
         }
 
         private static JsonSerializerOptions Options(JSONParameters parameters, bool indented)
