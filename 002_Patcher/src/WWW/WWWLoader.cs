@@ -49,12 +49,12 @@ namespace Patcher.WWW
                 	if(httpRequest != null) httpRequest.KeepAlive = false;
 
                     var result = WebData.WaitForData(request);
+                    success = true;
                     
                     if (onDownloadComplete != null)
                     {
                         onDownloadComplete(result);
                     }
-                    success = true;
                 }
                 catch (Exception e)
                 {
