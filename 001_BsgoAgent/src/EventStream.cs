@@ -90,12 +90,21 @@ namespace BsgoAgent
             {
                 // not sure if its better to recreate a task or to use a fixed single background service
                 // i decided to do so since i assume most of the time the eventstream is not producing events with high frequency
-                new Task(() => this.Upload(content)).Start();
+                new Task(() =>
+                {
+                    try
+                    {
+                        this.Upload(content);
+                    }
+                    catch (Exception exception)
+                    {
+                        logger.Error("Error while sending to EventStream", exception);
+                    }
+                }).Start();
             }
             catch (Exception exception)
             {
-                // This only catches failures to start the task. Exceptions inside Upload are not
-                // caught here.
+                // This only catches failures to start the task. The task itself logs those of Upload.
                 logger.Error("Error while trying to send EventStream data", exception);
             }
         }
