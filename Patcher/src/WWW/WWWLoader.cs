@@ -16,9 +16,9 @@ namespace Patcher.WWW
 
         private const int MAX_RETRIES = 3;
 
-        private readonly WWWLoader.OnDownloadComplete onDownloadComplete;
+        private readonly OnDownloadComplete onDownloadComplete;
 
-        private readonly WWWLoader.OnDownloadFailed onDownloadFailed;
+        private readonly OnDownloadFailed onDownloadFailed;
 
         public static void Load(string url, OnDownloadComplete onDownloadComplete, OnDownloadFailed onDownloadFailed)
         {
