@@ -11,7 +11,6 @@ namespace BsgoAgent
     using System.Threading.Tasks;
 
     using Patcher.WWW;
-    using BsgoAgent;
 
     using log4net;
     using fastJSON;
@@ -40,8 +39,7 @@ namespace BsgoAgent
 
         private static string GetLocalIPAddress()
         {
-            IPHostEntry host;
-            host = Dns.GetHostEntry(Dns.GetHostName());
+            IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
             foreach (IPAddress ip in host.AddressList)
             {
                 // Only the first IPv4 address counts. IPv6 entries are skipped, and null means
@@ -75,13 +73,13 @@ namespace BsgoAgent
                 return;
             }
 
-            Dictionary<string, object> context = new Dictionary<string, object>();
-            context["context"] = this.Context;
-            context["time"] = this.TimestampNow;
-            context["events"] = this.events;
+            Dictionary<string, object> batch = new Dictionary<string, object>();
+            batch["context"] = this.Context;
+            batch["time"] = this.TimestampNow;
+            batch["events"] = this.events;
 
             // convert to JSON in foreground thread. data migth change later in foregroudn thread.
-            string content = fastJSON.JSON.ToJSON(context);
+            string content = JSON.ToJSON(batch);
             // The list is emptied only after ToJSON, so the string handed to the task keeps this
             // batch and later Track calls start a new one.
             this.events.Clear();
